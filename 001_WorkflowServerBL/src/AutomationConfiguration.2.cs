@@ -1,18 +1,20 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Serialization;
 using Cobra.Common;
 using Cobra.Common.Messaging;
-using WorkflowServerBL.Constants;
 
 namespace WorkflowServerBL
 {
-    public class AutomationConfiguration : CobraApplicationConfiguration
+    public partial class AutomationConfiguration : CobraApplicationConfiguration
     {
         public override void DeserializeAppSettingsConfig()
         {
         }
 
+        [XmlIgnore]
         public IList<string> ModulesCriteria { get; set; }
+        [XmlIgnore]
         public IList<CobraMessagePrincipal> CobraMessagePrincipals { get; private set; }
 
         public AutomationConfiguration()

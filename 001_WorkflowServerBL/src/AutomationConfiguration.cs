@@ -40,7 +40,7 @@ namespace WorkflowServerBL
 
     [Serializable]
     [XmlInclude(typeof (TimerConfiguration))]
-    public class AutomationConfiguration:IDisposable
+    public partial class AutomationConfiguration:IDisposable
     {
         /// <summary>
         /// Starts non-null so Timer.Minutes can be read even when the configuration was created

@@ -25,7 +25,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Globalization;
 using Cobra.Common.Campaign;
-using Cobra.Common.Campaign.Activity;
 
 namespace WorkflowServerBL
 {
@@ -46,7 +45,7 @@ namespace WorkflowServerBL
         /// Registry key under which RunningState reports the service's progress: "Starting",
         /// "Running" or an exception message.
         /// </summary>
-        private const string AUTOMATION_SERVER_REGISTRY_PATH = @"SYSTEM\CurrentControlSet\services\cobra Automation Server 2015";
+        private const string AUTOMATION_SERVER_REGISTRY_PATH = @"SYSTEM\CurrentControlSet\services\Contoso Automation Server 2017";
         private const string WORKFLOW_SERVER_APPLICATION_ID = "{8DF3AB60-DA9F-465d-842C-BB90F0487E89}";
         /// <summary>
         /// Minutes between heartbeat writes of the active flag and timestamp.
@@ -187,7 +186,7 @@ namespace WorkflowServerBL
             if (string.IsNullOrEmpty(automationConfiguration.CobraAdministrationUser) ||
                 string.IsNullOrEmpty(automationConfiguration.AdlFileName))
             {
-                CobraMain.Logger.Info("The service could not be started, check the configuration file 'WorkflowServer.config'.");
+                CobraMain.Logger.Info("The service could not be started, check the configuration file '" + WORKFLOW_CONFIG_FILENAME + "'.");
 
             }
             else
@@ -407,7 +406,7 @@ namespace WorkflowServerBL
                 }
                 // Clears the active flag in the database on stop.
                 SetServiceState(configuration);
-                CobraMain.UnitOfWorkProvider.CloseUnitOfWork(UnitOfWorkType.Application);
+                CobraMain.UnitOfWorkProvider.CloseUnitOfWork(UnitOfWorkType.Appointment);
                 CobraMain.UnitOfWorkProvider.CloseUnitOfWork(UnitOfWorkType.User);
                 CobraMain.UnitOfWorkProvider.CloseUnitOfWork(UnitOfWorkType.System);
                 CobraMain.Logger.Info("Workflow service stopped.");

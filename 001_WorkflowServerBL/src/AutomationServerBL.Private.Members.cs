@@ -1,10 +1,8 @@
 using System.ServiceProcess;
-using Cobra.Audit;
 using Cobra.Common;
 using Cobra.Common.Extensions;
 using Cobra.Common.Messaging;
 using Cobra.EM;
-using WorkflowServerBL.Constants;
 
 namespace WorkflowServerBL
 {

@@ -5,12 +5,9 @@ using Cobra.ApplicationConfiguration;
 using Cobra.Common;
 using Cobra.Common.Extensions;
 using Cobra.Common.Logging;
-using Cobra.Common.Messaging.Enums;
 using Cobra.Common.UnitOfWorkManagement;
 using Cobra.Communication;
-using Cobra.Communication.ActionManager;
 using Cobra.EM;
-using WorkflowServerBL.Constants;
 using WorkflowServerBL.Helper;
 using WorkflowServerBL.Modules;
 

@@ -5,8 +5,8 @@ namespace WorkflowServerBL.Helper
 {
     public class ServiceHelper
     {
-        public static string ServiceName = "cobra Automation Server 2017";
-        public static string ServiceCaption = "cobra Automation Server 2017";
+        public static string ServiceName = "Contoso Automation Server 2017";
+        public static string ServiceCaption = "Contoso Automation Server 2017";
 
         public static void StartService(String serviceName, int timeoutMilliseconds)
         {

@@ -5,7 +5,6 @@ using System.Threading;
 using Cobra.Common;
 using Cobra.Common.ExportManager.Interfaces;
 using Cobra.Common.Logging;
-using Cobra.Common.Tracing;
 using Cobra.Common.UnitOfWorkManagement;
 using Cobra.Common.Utilities.Classes.ScheduleTrigger;
 
