@@ -18,6 +18,7 @@ namespace WorkflowServerBL.Tests
 
         public string Since()
         {
+            if (!File.Exists(FileName)) return "";
             using (var stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 stream.Seek(_mark, SeekOrigin.Begin);
