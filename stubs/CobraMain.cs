@@ -160,7 +160,7 @@ namespace Cobra.Common.Extensions
 
 namespace Cobra.Common.UnitOfWorkManagement
 {
-    public enum UnitOfWorkType { System, User, Appointment, Application }
+    public enum UnitOfWorkType { System, User, Appointment }
 
     public interface IUnitOfWorkManager { }
 
