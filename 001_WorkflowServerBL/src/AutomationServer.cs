@@ -393,17 +393,23 @@ namespace WorkflowServerBL
             try
             {
                 CobraMain.Logger.Info("Stopping WorkFlowService.");
-                // Modules are disposed before the timers, so a tick already running can still
-                // reach a disposed module.
-                _modules.ForEach(module => module.Dispose());
+                // The execution timer is disposed first and a tick already running is waited
+                // for, so no module runs once it is disposed.
                 if (_automaticExecutiontimerTimer != null)
                 {
-                    _automaticExecutiontimerTimer.Dispose();
+                    using (var tickFinished = new ManualResetEvent(false))
+                    {
+                        if (_automaticExecutiontimerTimer.Dispose(tickFinished))
+                        {
+                            tickFinished.WaitOne();
+                        }
+                    }
                 }
                 if (_serviceIsAliveTimer != null)
                 {
                     _serviceIsAliveTimer.Dispose();
                 }
+                _modules.ForEach(module => module.Dispose());
                 // Clears the active flag in the database on stop.
                 SetServiceState(configuration);
                 CobraMain.UnitOfWorkProvider.CloseUnitOfWork(UnitOfWorkType.Appointment);

@@ -40,13 +40,15 @@ namespace WorkflowService
                     $"Der Dienst konnte nicht gestartet werden. Weitere Informationen siehe LOG",
                     EventLogEntryType.Error);
 
-                ServiceController serviceController = new ServiceController(ServiceName);
-                // Stop is only requested when the service is not already stopped and accepts stop
-                // requests.
-                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                using (ServiceController serviceController = new ServiceController(ServiceName))
                 {
-                    if (serviceController.CanStop)
-                        serviceController.Stop();
+                    // Stop is only requested when the service is not already stopped and accepts stop
+                    // requests.
+                    if (serviceController.Status != ServiceControllerStatus.Stopped)
+                    {
+                        if (serviceController.CanStop)
+                            serviceController.Stop();
+                    }
                 }
             }
         }

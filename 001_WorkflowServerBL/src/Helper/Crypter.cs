@@ -39,12 +39,17 @@ namespace WorkflowServerBL.Helper
         private static byte[] DecryptString(byte[] cipherData, byte[] Key, byte[] IV)
         {
             var ms = new MemoryStream();
-            var alg = Rijndael.Create();
-            alg.Key = Key;
-            alg.IV = IV;
-            var cs = new CryptoStream(ms, alg.CreateDecryptor(), CryptoStreamMode.Write);
-            cs.Write(cipherData, 0, cipherData.Length);
-            cs.Close();
+            using (var alg = Rijndael.Create())
+            {
+                alg.Key = Key;
+                alg.IV = IV;
+                using (var decryptor = alg.CreateDecryptor())
+                using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
+                {
+                    cs.Write(cipherData, 0, cipherData.Length);
+                    cs.Close();
+                }
+            }
 
             return ms.ToArray();
         }

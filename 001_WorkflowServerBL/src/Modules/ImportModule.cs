@@ -26,15 +26,18 @@ namespace WorkflowServerBL.Modules
         /// </summary>
         public void CreateImportFormatTimers(AutomationConfiguration configuration)
         {
-            foreach (var timer in EventTimers.Values)
+            lock (thisLock)
             {
-                timer.Dispose();
-            }
-            EventTimers.Clear();
+                foreach (var timer in EventTimers.Values)
+                {
+                    timer.Dispose();
+                }
+                EventTimers.Clear();
 
-            if (_configuration != null && _configuration.ImportFormats != null)
-            {
-                _configuration.ImportFormats.ForEach(CreateImportFormatTimer);
+                if (_configuration != null && _configuration.ImportFormats != null)
+                {
+                    _configuration.ImportFormats.ForEach(CreateImportFormatTimer);
+                }
             }
         }
 
@@ -71,11 +74,14 @@ namespace WorkflowServerBL.Modules
         /// </summary>
         public void Dispose()
         {
-            foreach (var timer in EventTimers.Values)
+            lock (thisLock)
             {
-                if (timer != null)
+                foreach (var timer in EventTimers.Values)
                 {
-                    timer.Dispose();
+                    if (timer != null)
+                    {
+                        timer.Dispose();
+                    }
                 }
             }
         }
