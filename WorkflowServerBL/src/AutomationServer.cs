@@ -51,7 +51,7 @@ namespace WorkflowServerBL
         /// Minutes between heartbeat writes of the active flag and timestamp.
         /// </summary>
         private const int IS_ALIVE_TIME_INTERVALL = 3;
-        private Timer _automaticExecutiontimerTimer;
+        private Timer _automaticExecutionTimer;
         private const string REGISTRY_KEY_NAME = "RunningState";
         private Timer _serviceIsAliveTimer;
         private SystemInfoBridge _sysInfoBridge;
@@ -141,11 +141,11 @@ namespace WorkflowServerBL
                 var serializer = new XmlSerializer(importer.ImportTypeMapping((typeof(AutomationConfiguration))));
                 // StreamWriter overwrites the existing file; failures are only logged, so the
                 // caller is not told the save failed.
-                using (TextWriter fileReader = new StreamWriter(filename))
+                using (TextWriter fileWriter = new StreamWriter(filename))
                 {
-                    serializer.Serialize(fileReader, 
+                    serializer.Serialize(fileWriter, 
                         automationConfiguration);
-                    fileReader.Flush();
+                    fileWriter.Flush();
                 }
             }
             catch (Exception e)
@@ -212,13 +212,13 @@ namespace WorkflowServerBL
                         automationConfiguration.CobraAdministrationUser);
                     }
 
-                    var systemFulFileName = Path.Combine(CobraMain.SystemPath, "System.adl");
-                    CobraMain.Logger.InfoFormat("Open system database '{0}'.", systemFulFileName);
-                    CobraMain.UnitOfWorkProvider.InitDefaultUnitOfWork(UnitOfWorkType.System, systemFulFileName);
+                    var systemFullFileName = Path.Combine(CobraMain.SystemPath, "System.adl");
+                    CobraMain.Logger.InfoFormat("Open system database '{0}'.", systemFullFileName);
+                    CobraMain.UnitOfWorkProvider.InitDefaultUnitOfWork(UnitOfWorkType.System, systemFullFileName);
 
-                    var userFulFileName = Path.Combine(CobraMain.SystemPath, "Benutzer.adl");
-                    CobraMain.Logger.InfoFormat("Open user database '{0}'.", userFulFileName);
-                    CobraMain.UnitOfWorkProvider.InitDefaultUnitOfWork(UnitOfWorkType.User, userFulFileName);
+                    var userFullFileName = Path.Combine(CobraMain.SystemPath, "Benutzer.adl");
+                    CobraMain.Logger.InfoFormat("Open user database '{0}'.", userFullFileName);
+                    CobraMain.UnitOfWorkProvider.InitDefaultUnitOfWork(UnitOfWorkType.User, userFullFileName);
 
                     var appointmentFullFileName = Path.Combine(CobraMain.SystemPath, "Termine.adl");
                     CobraMain.Logger.InfoFormat("Open user appointment database '{0}'.", appointmentFullFileName);
@@ -293,7 +293,7 @@ namespace WorkflowServerBL
                             // default 5 minutes, runs fall at 5, 10, 15 minutes and so on. Each
                             // module runs under _moduleLock, so a module's run never overlaps
                             // another holder of that lock.
-                            _automaticExecutiontimerTimer = new Timer(obj =>
+                            _automaticExecutionTimer = new Timer(obj =>
                             {
                                 _modules.ForEach(module =>
                                 {
@@ -395,11 +395,11 @@ namespace WorkflowServerBL
                 CobraMain.Logger.Info("Stopping WorkFlowService.");
                 // The execution timer is disposed first and a tick already running is waited
                 // for, so no module runs once it is disposed.
-                if (_automaticExecutiontimerTimer != null)
+                if (_automaticExecutionTimer != null)
                 {
                     using (var tickFinished = new ManualResetEvent(false))
                     {
-                        if (_automaticExecutiontimerTimer.Dispose(tickFinished))
+                        if (_automaticExecutionTimer.Dispose(tickFinished))
                         {
                             tickFinished.WaitOne();
                         }
