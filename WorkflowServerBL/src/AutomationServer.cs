@@ -82,7 +82,7 @@ namespace WorkflowServerBL
                 try
                 {
                     var importer = new XmlReflectionImporter();
-                    var serializer = new XmlSerializer(importer.ImportTypeMapping((typeof(AutomationConfiguration))));
+                    var serializer = new XmlSerializer(importer.ImportTypeMapping(typeof(AutomationConfiguration)));
                     using (var fileReader = new StreamReader(filename))
                     {
                         return serializer.Deserialize(fileReader) as AutomationConfiguration;
@@ -138,7 +138,7 @@ namespace WorkflowServerBL
             {
                 var filename = Path.Combine(CobraMain.ProgramPath, WORKFLOW_CONFIG_FILENAME);
                 var importer = new XmlReflectionImporter();
-                var serializer = new XmlSerializer(importer.ImportTypeMapping((typeof(AutomationConfiguration))));
+                var serializer = new XmlSerializer(importer.ImportTypeMapping(typeof(AutomationConfiguration)));
                 // StreamWriter overwrites the existing file; failures are only logged, so the
                 // caller is not told the save failed.
                 using (TextWriter fileWriter = new StreamWriter(filename))

@@ -37,7 +37,7 @@ namespace WorkflowService
             if (!_automationServer.StartService(automationConfiguration, EventLog))
             {
                 EventLog.WriteEntry(
-                    $"Der Dienst konnte nicht gestartet werden. Weitere Informationen siehe LOG",
+                    "Der Dienst konnte nicht gestartet werden. Weitere Informationen siehe LOG",
                     EventLogEntryType.Error);
 
                 using (ServiceController serviceController = new ServiceController(ServiceName))

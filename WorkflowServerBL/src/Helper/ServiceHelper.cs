@@ -28,7 +28,7 @@ namespace WorkflowServerBL.Helper
         {
             using (var service = new ServiceController(serviceName))
             {
-                return (service.Status);
+                return service.Status;
             }
         }
 

@@ -34,9 +34,8 @@ namespace WorkflowServerBL.Helper
                     var result = WNetGetConnection(disk, remoteName, ref length);
                     if (result == 0)
                     {
-                        var mapedPath = remoteName.ToString();
                         // Replace swaps every occurrence of the drive text, not only the prefix.
-                        uncFileName = fileName.Replace(disk, mapedPath);
+                        uncFileName = fileName.Replace(disk, remoteName.ToString());
                     }
                     else
                         CobraMain.Logger.Error("Failed with error :" + result);

@@ -100,7 +100,7 @@ namespace WorkflowServerBL.Modules
         }
 
         /// <summary>
-        /// Schedules a single run at the trigger's due time; a period of -1 ms disables repetition,
+        /// Schedules a single run at the trigger's due time; an infinite period disables repetition,
         /// so TimerElapsed re-arms it after each run. A null Trigger leaves the format unscheduled.
         /// </summary>
         private static void CreateImportFormatTimer(ImportFormatConfiguration importFormatConfig)
@@ -113,12 +113,10 @@ namespace WorkflowServerBL.Modules
                     timer.Dispose();
                     EventTimers.Remove(importFormatConfig.FormatFullName);
                 }
-                var timerCallback = new TimerCallback(TimerElapsed);
                 if (importFormatConfig.Trigger != null)
                 {
-                    var t = new Timer(timerCallback, importFormatConfig, importFormatConfig.Trigger.GetDueTime(),
-                        new TimeSpan(0, 0, 0, 0, -1));
-                    EventTimers.Add(importFormatConfig.FormatFullName, t);
+                    EventTimers.Add(importFormatConfig.FormatFullName, new Timer(TimerElapsed, importFormatConfig,
+                        importFormatConfig.Trigger.GetDueTime(), Timeout.InfiniteTimeSpan));
                 }
             }
             catch (Exception exc)

@@ -39,7 +39,7 @@ namespace WorkflowServerBL.Modules
             return false;
         }
 
-        public void InitializeModule(AutomationConfiguration configuration, ICobraLogger cobraLogger = default(ICobraLogger), object lockObject = default(object))
+        public void InitializeModule(AutomationConfiguration configuration, ICobraLogger cobraLogger = null, object lockObject = null)
         {
             // Messaging starts with an empty principal list here, not with the configuration's
             // CobraMessagePrincipals.
